@@ -5,7 +5,7 @@ using System.Net;
 using System.Text;
 using System.Windows.Forms;
 
-using Quanotra.Net;
+using Quanotra.Common.Net;
 using Quanotra.CryptoBackup.Dialogs;
 
 namespace Quanotra.CryptoBackup
