@@ -113,7 +113,7 @@ namespace Quanotra.CryptoBackup
 					if ((slot >= slot_nb) ||
 					    (slot < 0))
 					{
-						ResourceManager.DisplayErrorMessage (parent, ResourceId.ErrSlotInvalid, slot);
+						ResourceManager.DisplayErrorMessage (parent, ResourceId.ErrSlotInvalid, slot+1);
 					}
 					else
 					{
@@ -126,7 +126,7 @@ namespace Quanotra.CryptoBackup
 								UploadManager upload = new UploadManager (settings);
 								
 								upload.UploadFile (settings.SlotNames[slot], out_file, parent);
-								ResourceManager.DisplayInfoMessage (parent, ResourceId.MsgUploadOk, slot);
+								ResourceManager.DisplayInfoMessage (parent, ResourceId.MsgUploadOk, slot+1);
 							}
 						}
 						finally
@@ -343,7 +343,7 @@ namespace Quanotra.CryptoBackup
 				if ((slot_id >= slot_nb) ||
 				        (slot_id < 0))
 				{
-					ResourceManager.DisplayErrorMessage (parent, ResourceId.ErrSlotInvalid, slot_id);
+					ResourceManager.DisplayErrorMessage (parent, ResourceId.ErrSlotInvalid, slot_id+1);
 				}
 				else
 				{
@@ -356,7 +356,7 @@ namespace Quanotra.CryptoBackup
 							UploadManager upload = new UploadManager (settings);
 							
 							upload.UploadFile (settings.SlotNames[slot_id], out_file, parent);
-							ResourceManager.DisplayInfoMessage (parent, ResourceId.MsgUploadOk, slot_id);
+							ResourceManager.DisplayInfoMessage (parent, ResourceId.MsgUploadOk, slot_id+1);
 						}
 					}
 					finally
