@@ -9,6 +9,7 @@ namespace Quanotra.CryptoBackup
 	[RunInstaller(true)]
 	public sealed class CustomInstaller : System.Configuration.Install.Installer
 	{
+		[RunInstaller(true)]
 		public class MyInstaller : System.Configuration.Install.Installer
 		{
 			public MyInstaller()
@@ -24,7 +25,20 @@ namespace Quanotra.CryptoBackup
 			public override void Uninstall(IDictionary state)
 			{
 				base.Uninstall (state);
+				MyInstaller.RemoveRegistration ();
+			}
 
+			protected override void OnAfterUninstall(IDictionary state)
+			{
+				//	Mono's installutil /u raises the uninstall events around Install and never
+				//	calls Uninstall.
+
+				base.OnAfterUninstall (state);
+				MyInstaller.RemoveRegistration ();
+			}
+
+			private static void RemoveRegistration()
+			{
 				try
 				{
 					Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
