@@ -8,7 +8,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 export SERVERS_DIR=${SERVERS_DIR:-$(mktemp -d)}
-mkdir -p "$SERVERS_DIR/ftp/incoming" "$SERVERS_DIR/slots" "$SERVERS_DIR/maildir"
+mkdir -p "$SERVERS_DIR/ftp/incoming" "$SERVERS_DIR/slots"
 
 /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 21 -w -d "$SERVERS_DIR/ftp" -u backup -P backup-password > "$SERVERS_DIR/ftp.log" 2>&1 &
 pids=$!
