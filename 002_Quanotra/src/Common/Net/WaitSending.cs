@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace Quanotra.Common.Net
 {
 	/// <summary>
-	/// Dialog shown while mail goes out. SetProgress and Finished may be called from any thread,
+	/// Dialog shown while mail or other data goes out. SetProgress and Finished may be called from any thread,
 	/// even before the dialog is shown; a timer on the dialog's thread shows them and closes the
 	/// dialog once Finished is set.
 	/// </summary>
@@ -21,7 +21,6 @@ namespace Quanotra.Common.Net
 			this.ShowInTaskbar = false;
 
 			this.label = new Label ();
-			this.label.Text = "Envoi du courrier en cours...";
 			this.label.SetBounds (12, 10, 296, 20);
 
 			this.progress_bar = new ProgressBar ();
@@ -58,6 +57,11 @@ namespace Quanotra.Common.Net
 			this.progress = Math.Max (0, Math.Min (100, value));
 		}
 
+		protected virtual string Message
+		{
+			get { return "Envoi du courrier en cours..."; }
+		}
+
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad (e);
@@ -66,6 +70,8 @@ namespace Quanotra.Common.Net
 
 		private void HandleTimerTick(object sender, EventArgs e)
 		{
+			this.label.Text = this.Message;
+
 			ProgressBarStyle style = this.animated ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
 
 			if (this.progress_bar.Style != style)
