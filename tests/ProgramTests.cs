@@ -68,7 +68,7 @@ namespace Quanotra.Tests
 			Assert.Equal (data, SafeEngine.DecryptDataFromBase64String (Encoding.ASCII.GetString (SafeEngine.ExtractBody (stored)), ProgramTests.Password));
 			Assert.StartsWith ("Head: CRESUS Safe - 2 - ", Encoding.UTF8.GetString (stored));
 			Assert.False (File.Exists (file + ".e-crypt"));
-			Assert.Equal (temp, Directory.GetFiles (Path.GetTempPath (), "*.tmp"));
+			Assert.Empty (Directory.GetFiles (Path.GetTempPath (), "*.tmp").Except (temp));
 
 			Assert.Equal (new[] { ResourceManager.FormatText (ResourceId.ErrSlotInvalid, 9) }, DialogAnswers.Answer (() => Program.EncryptAndUpload (file, 8, null), null));
 			Assert.Equal (new[] { ResourceManager.FormatText (ResourceId.ErrNoFile, file + "x") }, DialogAnswers.Answer (() => Program.EncryptAndUpload (file + "x", 0, null), null));
