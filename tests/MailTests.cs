@@ -107,9 +107,22 @@ namespace Quanotra.Tests
 
 		private static string Received(string subject)
 		{
-			return Directory.GetFiles (DialogAnswers.Servers ("maildir", "new"))
-				.Select (path => File.ReadAllText (path).Replace ("\r\n", "\n"))
-				.Single (text => text.Contains ("Subject: " + subject + "\n"));
+			//	SmtpMail reads one reply a command whatever arrived, so it may finish before the
+			//	server has stored its last mail.
+
+			for (int wait = 0; wait < 100; wait++)
+			{
+				string text = Directory.GetFiles (DialogAnswers.Servers ("maildir", "new"))
+					.Select (path => File.ReadAllText (path).Replace ("\r\n", "\n"))
+					.SingleOrDefault (t => t.Contains ("Subject: " + subject + "\n"));
+
+				if (text != null)
+				{
+					return text;
+				}
+				System.Threading.Thread.Sleep (100);
+			}
+			throw new Xunit.Sdk.XunitException ("no mail " + subject);
 		}
 
 		private readonly string folder = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), Guid.NewGuid ().ToString ("N"))).FullName;
