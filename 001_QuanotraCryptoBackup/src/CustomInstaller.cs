@@ -25,20 +25,15 @@ namespace Quanotra.CryptoBackup
 			public override void Uninstall(IDictionary state)
 			{
 				base.Uninstall (state);
-				MyInstaller.RemoveRegistration ();
 			}
 
 			protected override void OnAfterUninstall(IDictionary state)
 			{
-				//	Mono's installutil /u raises the uninstall events around Install and never
-				//	calls Uninstall.
+				//	The framework's Uninstall raises this event; Mono's installutil /u raises it
+				//	around Install and never calls Uninstall.
 
 				base.OnAfterUninstall (state);
-				MyInstaller.RemoveRegistration ();
-			}
 
-			private static void RemoveRegistration()
-			{
 				try
 				{
 					Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
