@@ -5,9 +5,9 @@ using System.Windows.Forms;
 namespace Quanotra.Common.Net
 {
 	/// <summary>
-	/// Dialog shown while mail or other data goes out. SetProgress and Finished may be called from any thread,
-	/// even before the dialog is shown; a timer on the dialog's thread shows them and closes the
-	/// dialog once Finished is set.
+	/// Dialog shown while mail or other data goes out. SetProgress and Finished may be called from
+	/// any thread, even before the dialog is shown; a timer on the dialog's thread shows them and
+	/// closes the dialog once Finished is set.
 	/// </summary>
 	public class WaitSending : Form
 	{
