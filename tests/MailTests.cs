@@ -93,9 +93,13 @@ namespace Quanotra.Tests
 			Assert.Contains ("first line\n.second line\n", received);
 			Assert.Contains ("filename=\"report.txt\"\n\ndGhlIHJlcG9ydA==\n", MailTests.Received (attached));
 
+			GC.Collect ();
+			GC.WaitForPendingFinalizers ();
+			int open_files = Directory.GetFileSystemEntries ("/proc/self/fd").Length;
 			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost", quiet, "no dialog");
 			SmtpMail.SendPendingMails (false);
 			Assert.Contains ("no dialog", MailTests.Received (quiet));
+			Assert.Equal (open_files, Directory.GetFileSystemEntries ("/proc/self/fd").Length);
 
 			SmtpMail unreachable = new SmtpMail ();
 			unreachable.ServerIP = "127.0.0.2";

@@ -164,14 +164,13 @@ namespace Quanotra.Common.Net
 
 		public bool SendMail() 
 		{
+			SmtpClient client = new SmtpClient ();
+
 			try 
 			{
 				this.error_message = "";
 
 				string responseStr;
-				SmtpClient client;
-				
-				client = new SmtpClient ();
 				
 				try
 				{
@@ -388,6 +387,10 @@ namespace Quanotra.Common.Net
 			catch (System.Exception e)
 			{
 				this.error_message = this.error_message + e.Message + " " + e.StackTrace;
+			}
+			finally
+			{
+				client.Close ();
 			}
 			
 			return false;
