@@ -96,9 +96,11 @@ namespace Quanotra.Tests
 			GC.Collect ();
 			GC.WaitForPendingFinalizers ();
 			int open_files = Directory.GetFileSystemEntries ("/proc/self/fd").Length;
-			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost", quiet, "no dialog");
+			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost;", quiet, "no dialog");
 			SmtpMail.SendPendingMails (false);
-			Assert.Contains ("no dialog", MailTests.Received (quiet));
+			received = MailTests.Received (quiet);
+			Assert.Contains ("X-RcptTo: to@localhost\n", received);
+			Assert.Contains ("no dialog", received);
 			Assert.Equal (open_files, Directory.GetFileSystemEntries ("/proc/self/fd").Length);
 
 			SmtpMail unreachable = new SmtpMail ();

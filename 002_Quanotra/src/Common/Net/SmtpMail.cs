@@ -49,12 +49,17 @@ namespace Quanotra.Common.Net
 		public string MailTo
 		{
 			// Entries split on ';', each either "address" (taken as to) or "type=address"; a
-			// second '=' throws. Types other than to, cc or bcc are silently dropped. Assigning
-			// again appends rather than replaces.
+			// second '=' throws. Types other than to, cc or bcc are silently dropped, and so are
+			// empty entries. Assigning again appends rather than replaces.
 			set
 			{
 				foreach (string recepient in value.Split (';'))
 				{
+					if (recepient.Trim ().Length == 0)
+					{
+						continue;
+					}
+
 					string[] elements = recepient.Trim ().Split ('=');
 					string type;
 					string address;
