@@ -468,6 +468,7 @@ namespace Quanotra.Common.Net
 			// Each mail gets an equal share of 100; with an empty queue this divides by zero,
 			// which for double gives infinity, not an exception.
 			SmtpMail.progress_scale = 100.0 / SmtpMail.pending.Count;
+			SmtpMail.progress_value = 0;
 
 			while (SmtpMail.pending.Count > 0)
 			{
