@@ -83,7 +83,7 @@ namespace Quanotra.Tests
 
 			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost; cc=cc@localhost; bcc=bcc@localhost", plain, "first line\n.second line");
 			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost", attached, "see attachment", file, "text/plain");
-			SmtpMail.SendPendingMails (true);
+			Assert.Null (SmtpMail.SendPendingMails (true));
 
 			string received = MailTests.Received (plain);
 			Assert.Contains ("To: <to@localhost>\n", received);
@@ -97,18 +97,14 @@ namespace Quanotra.Tests
 			GC.WaitForPendingFinalizers ();
 			int open_files = Directory.GetFileSystemEntries ("/proc/self/fd").Length;
 			SmtpMail.PrepareMail ("127.0.0.1", "sender@localhost", "to@localhost;", quiet, "no dialog");
-			SmtpMail.SendPendingMails (false);
+			Assert.Null (SmtpMail.SendPendingMails (false));
 			received = MailTests.Received (quiet);
 			Assert.Contains ("X-RcptTo: to@localhost\n", received);
 			Assert.Contains ("no dialog", received);
 			Assert.Equal (open_files, Directory.GetFileSystemEntries ("/proc/self/fd").Length);
 
-			SmtpMail unreachable = new SmtpMail ();
-			unreachable.ServerIP = "127.0.0.2";
-			unreachable.MailFrom = "sender@localhost";
-			unreachable.MailTo = "to@localhost";
-			Assert.False (unreachable.SendMail ());
-			Assert.Equal ("Connection Failed...", unreachable.ErrorMessage);
+			SmtpMail.PrepareMail ("127.0.0.2", "sender@localhost", "to@localhost", quiet, "unreachable");
+			Assert.Equal ("Connection Failed...\r\n", SmtpMail.SendPendingMails (false));
 		}
 
 		private static string Received(string subject)

@@ -40,9 +40,7 @@ namespace Quanotra.Examples
 			}
 
 			SmtpMail.PrepareMail (server, "sender@localhost", "reader@localhost", "Example through SmtpMail", "The report is attached.", report, "text/plain");
-			SmtpMail.SendPendingMails (true);
-
-			Console.WriteLine ("SmtpMail: queue sent");
+			Console.WriteLine ("SmtpMail: {0}", SmtpMail.SendPendingMails (true) ?? "queue sent");
 		}
 	}
 }

@@ -441,7 +441,10 @@ namespace Quanotra.Common.Net
 			SmtpMail.pending.Enqueue (sm);
 		}
 
-		public static void SendPendingMails(bool show_dialog)
+		/// <summary>
+		/// Returns null when every queued mail was sent, else the error of each mail that failed.
+		/// </summary>
+		public static string SendPendingMails(bool show_dialog)
 		{
 			if (show_dialog)
 			{
@@ -461,6 +464,8 @@ namespace Quanotra.Common.Net
 				SmtpMail.dialog = null;
 				SmtpMail.SendPendingMails ();
 			}
+
+			return SmtpMail.failures;
 		}
 
 		public static void SendPendingMails()
@@ -469,13 +474,16 @@ namespace Quanotra.Common.Net
 			// which for double gives infinity, not an exception.
 			SmtpMail.progress_scale = 100.0 / SmtpMail.pending.Count;
 			SmtpMail.progress_value = 0;
+			SmtpMail.failures = null;
 
 			while (SmtpMail.pending.Count > 0)
 			{
 				SmtpMail sm = SmtpMail.pending.Dequeue () as SmtpMail;
 			
-				// The result is ignored; failures stay only in that mail's ErrorMessage.
-				sm.SendMail ();
+				if (!sm.SendMail ())
+				{
+					SmtpMail.failures += sm.ErrorMessage + "\r\n";
+				}
 			}
 
 			if (SmtpMail.dialog != null)
@@ -513,5 +521,6 @@ namespace Quanotra.Common.Net
 		private static double progress_value = 0;
 
 		private static Queue pending = new Queue();
+		private static string failures;
 	}
 }
