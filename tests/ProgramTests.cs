@@ -54,7 +54,8 @@ namespace Quanotra.Tests
 		[Fact]
 		public void EncryptAndUploadSendsTheBackupToTheSlot()
 		{
-			Assert.True (Program.RegisterSettings (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "local.e-cryptset")));
+			string local = Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "local.e-cryptset");
+			Assert.True (Program.RegisterSettings (local));
 
 			string   file = Path.Combine (this.folder, "accounts.dat");
 			byte[]   data = Encoding.UTF8.GetBytes ("ledger of the year, with accents: é à ü");
@@ -72,6 +73,11 @@ namespace Quanotra.Tests
 
 			Assert.Equal (new[] { ResourceManager.FormatText (ResourceId.ErrSlotInvalid, 9) }, DialogAnswers.Answer (() => Program.EncryptAndUpload (file, 8, null), null));
 			Assert.Equal (new[] { ResourceManager.FormatText (ResourceId.ErrNoFile, file + "x") }, DialogAnswers.Answer (() => Program.EncryptAndUpload (file + "x", 0, null), null));
+
+			//	No FTP server there: the five attempts fail and the upload page is not called.
+			string[] down = File.ReadAllLines (local).Where (l => !l.StartsWith ("SIGN:")).Select (l => l.StartsWith ("CRED:") ? "CRED:127.0.0.2:incoming:backup:backup-password" : l).ToArray ();
+			Assert.True (Program.RegisterSettings (this.WriteSettings ("down.e-cryptset", down, ProgramTests.Sign (down))));
+			Assert.Equal (new[] { ResourceManager.FormatText (ResourceId.GenericException, "Connection refused") }, DialogAnswers.Answer (() => Program.EncryptAndUpload (file, 0, null), null, ProgramTests.Password));
 		}
 
 		[Fact]

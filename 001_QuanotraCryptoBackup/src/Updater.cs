@@ -57,7 +57,7 @@ namespace Quanotra.CryptoBackup
 				this.FtpUploadWithRetries (5);
 				
 				string file   = System.IO.Path.GetFileName (this.upload_file);
-				string client = System.IO.Path.GetFileName (this.upload_name);
+				string client = System.Uri.EscapeDataString (System.IO.Path.GetFileName (this.upload_name));
 				
 				string url    = string.Format (this.settings.ServerWebUploadPage, this.upload_slot, file, client);
 				string result = this.ReadPage (url);
@@ -95,6 +95,10 @@ namespace Quanotra.CryptoBackup
 				{
 					System.Diagnostics.Trace.WriteLine (e.Message);
 					
+					if (i == loopCount-1)
+					{
+						throw;
+					}
 					System.Threading.Thread.Sleep (i * 2500);
 					continue;
 				}
