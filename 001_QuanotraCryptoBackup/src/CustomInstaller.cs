@@ -46,6 +46,7 @@ namespace Quanotra.CryptoBackup
 					if (key != null)
 					{
 						key.DeleteValue ("SlotNum");
+						key.Close ();
 					}
 				}
 				catch

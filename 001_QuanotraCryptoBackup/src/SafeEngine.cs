@@ -12,7 +12,7 @@ namespace Quanotra.CryptoBackup
 		{
 			char[] pattern = "Data:\r\n\r\n".ToCharArray ();
 
-			for (int i = 0; i < source.Length - pattern.Length-1; i++)
+			for (int i = 0; i <= source.Length - pattern.Length; i++)
 			{
 				if (MatchPattern (source, pattern, i))
 				{
@@ -132,6 +132,7 @@ namespace Quanotra.CryptoBackup
 				}
 				while (true);
 
+				crypto.Close ();
 				decrypted_data = output.ToArray ();
 			}
 
