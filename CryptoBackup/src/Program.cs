@@ -175,7 +175,7 @@ namespace Quanotra.CryptoBackup
 				pwd.EndDate = settings.ExpirationDate;
 				pwd.DefineSettings (false);
 				
-				if (pwd.ShowDialog () == System.Windows.Forms.DialogResult.OK)
+				if (pwd.ShowDialog () == DialogResult.OK)
 				{
 					string key = pwd.ValidatedPassword;
 					if ((key != null) &&
@@ -184,7 +184,6 @@ namespace Quanotra.CryptoBackup
 						using (FileStream input = new FileStream (in_file, FileMode.Open, FileAccess.Read))
 						{
 							byte[] bulk = new byte[input.Length];
-							string str;
 							byte[] decrypted;
 
 							input.Read (bulk, 0, bulk.Length);
@@ -196,11 +195,9 @@ namespace Quanotra.CryptoBackup
 								encrypted = bulk;
 							}
 
-							str = Encoding.ASCII.GetString (encrypted);
-
 							try
 							{
-								decrypted = SafeEngine.DecryptDataFromBase64String (str, key);
+								decrypted = SafeEngine.DecryptDataFromBase64String (Encoding.ASCII.GetString (encrypted), key);
 							}
 							catch
 							{
@@ -270,9 +267,8 @@ namespace Quanotra.CryptoBackup
 			Quanotra.CryptoBackup.Dialogs.PasswordDialog pwd = new Quanotra.CryptoBackup.Dialogs.PasswordDialog ();
 			pwd.EndDate = settings.ExpirationDate;
 			pwd.DefineSettings (true);
-            DialogResult dialogResult = pwd.ShowDialog (parent);
 
-            if (dialogResult == System.Windows.Forms.DialogResult.OK)
+			if (pwd.ShowDialog (parent) == DialogResult.OK)
 			{
 				string key = pwd.ValidatedPassword;
 				if ((key != null) &&
@@ -428,14 +424,9 @@ namespace Quanotra.CryptoBackup
 
 		internal static void SetFontRecursively(Control control, System.Drawing.Font font)
 		{
-			foreach (object child in control.Controls)
+			foreach (Control child in control.Controls)
 			{
-				Control c = child as Control;
-
-				if (c != null)
-				{
-					SetFontRecursively (c, font);
-				}
+				SetFontRecursively (child, font);
 			}
 
 			if ((control.Font.Name == "Microsoft Sans Serif") &&

@@ -80,7 +80,7 @@ namespace Quanotra.CryptoBackup
 
 				do
 				{
-					read = input.Read (buffer, 0, 1000);
+					read = input.Read (buffer, 0, buffer.Length);
 					if (read == 0)
 					{
 						break;
@@ -90,7 +90,6 @@ namespace Quanotra.CryptoBackup
 				while (true);
 				
 				crypto.Close ();
-				crypto = null;
 				encrypted_data = output.ToArray ();
 			}
 
@@ -123,7 +122,7 @@ namespace Quanotra.CryptoBackup
 				
 				do
 				{
-					read = crypto.Read (buffer, 0, 1000);
+					read = crypto.Read (buffer, 0, buffer.Length);
 					if (read == 0)
 					{
 						break;

@@ -70,8 +70,6 @@ namespace Quanotra.CryptoBackup
 			string newWeb   = null;
             string retWeb = null;
 
-            string body;
-
 			using (StreamReader reader = new StreamReader (path, System.Text.Encoding.Default))
 			{
 				string line;
@@ -133,10 +131,7 @@ namespace Quanotra.CryptoBackup
 				}
 			}
 			
-			body = text.ToString ();
-
-
-			this.CheckSignature (body, sign);
+			this.CheckSignature (text.ToString (), sign);
 
 			if ((from == null)	||
 				(cred == null)	||

@@ -168,7 +168,7 @@ namespace Quanotra.CryptoBackup
 
 		private readonly SettingsManager settings;
 
-		private Quanotra.CryptoBackup.Dialogs.UploadProgress upload_dialog;
+		private UploadProgress upload_dialog;
 
 		private string upload_file;
 		private string upload_name;

@@ -148,7 +148,7 @@ namespace Quanotra.Common.Net
 
 			while (true)
 			{
-				int n = stream.Read (buffer, 0, 1000);
+				int n = stream.Read (buffer, 0, buffer.Length);
 				
 				if (n == 0)
 				{
