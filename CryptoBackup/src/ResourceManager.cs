@@ -34,11 +34,11 @@ namespace Quanotra.CryptoBackup
 		{
 			get
 			{
-				Assembly test = ResourceManager.ApplicationAssembly;
+				Assembly assembly = ResourceManager.ApplicationAssembly;
 
-				if (test != null)
+				if (assembly != null)
 				{
-					object[] product = test.GetCustomAttributes (typeof (AssemblyProductAttribute), false);
+					object[] product = assembly.GetCustomAttributes (typeof (AssemblyProductAttribute), false);
 
 					if (product.Length > 0)
 					{
@@ -52,11 +52,11 @@ namespace Quanotra.CryptoBackup
 		{
 			get
 			{
-				Assembly test = ResourceManager.ApplicationAssembly;
+				Assembly assembly = ResourceManager.ApplicationAssembly;
 
-				if (test != null)
+				if (assembly != null)
 				{
-					object[] title = test.GetCustomAttributes (typeof (AssemblyTitleAttribute), false);
+					object[] title = assembly.GetCustomAttributes (typeof (AssemblyTitleAttribute), false);
 
 					if (title.Length > 0)
 					{

@@ -338,10 +338,10 @@ namespace Quanotra.BatchTool
 				
 				if (pos1 > 0 && pos2 > pos1)
 				{
-					string a = value.Substring (0, 1);
-					string b = value.Substring (pos1+2, pos2-pos1-2);
+					string character = value.Substring (0, 1);
+					string entity = value.Substring (pos1+2, pos2-pos1-2);
 
-					yield return new KeyValuePair<string, string> (b, a);
+					yield return new KeyValuePair<string, string> (entity, character);
 				}
 			}
 		}

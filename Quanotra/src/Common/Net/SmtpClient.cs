@@ -27,7 +27,7 @@ namespace Quanotra.Common.Net
 
 		public string GetServerResponse()
 		{
-			int responseCode = 0;
+			int bytesRead = 0;
 			string responseStr = "";
 
 			byte[] buffer;
@@ -37,9 +37,9 @@ namespace Quanotra.Common.Net
 			buffer = new byte[10000];
 			// A single Read takes whatever bytes have arrived, up to 10000, so a multi-line or
 			// split reply may come back in pieces.
-			responseCode = stream.Read(buffer, 0, buffer.Length);
+			bytesRead = stream.Read(buffer, 0, buffer.Length);
 			
-			if (responseCode != 0)
+			if (bytesRead != 0)
 			{
 				ASCIIEncoding encoding = new ASCIIEncoding();								
 				// Decodes the whole buffer, not just the bytes read, so the string carries

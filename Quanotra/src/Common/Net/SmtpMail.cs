@@ -53,14 +53,14 @@ namespace Quanotra.Common.Net
 			// empty entries. Assigning again appends rather than replaces.
 			set
 			{
-				foreach (string recepient in value.Split (';'))
+				foreach (string recipient in value.Split (';'))
 				{
-					if (recepient.Trim ().Length == 0)
+					if (recipient.Trim ().Length == 0)
 					{
 						continue;
 					}
 
-					string[] elements = recepient.Trim ().Split ('=');
+					string[] elements = recipient.Trim ().Split ('=');
 					string type;
 					string address;
 					
